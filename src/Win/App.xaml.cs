@@ -15,7 +15,7 @@ using Application = System.Windows.Application;
 using Cursors = System.Windows.Input.Cursors;
 using Environment = System.Environment;
 using FileInfo = System.IO.FileInfo;
-using Hardcodet.Wpf.TaskbarNotification;
+using H.NotifyIcon;
 using MediaPlayer.Shared.Components;
 using MediaPlayer.Shared.Components.Services;
 using MediaPlayer.Win.Components;

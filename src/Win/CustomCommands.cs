@@ -7,7 +7,6 @@ using MediaPlayer.Shared.Components;
 using MediaPlayer.Shared.Components.Gettext;
 using MediaPlayer.Win.Controls.Dialogs;
 using Vlc.DotNet.Core.Interops.Signatures;
-using Menu = MediaPlayer.Win.Components.Menu;
 using MediaPlayer.Win.Components;
 
 

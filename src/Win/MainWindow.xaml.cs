@@ -20,7 +20,6 @@ using MediaPlayer.Shared.Components.Gettext;
 using MediaPlayer.Shared.Components.Services;
 using MediaPlayer.Shared.Models;
 using MediaPlayer.Win.Components;
-using MediaPlayer.Win.Components.TorrentsScrapersSearcher;
 using MediaPlayer.Win.Controls;
 using MediaPlayer.Win.Controls.Dialogs;
 using NLog;
@@ -1319,5 +1318,41 @@ namespace MediaPlayer.Win
 		{
 			PlayButtonClicked?.Invoke(this, new PlayButtonClickedEventArgs());
 		}
+	}
+
+	public class ContextMenuStatusChangedEventArgs : EventArgs
+	{
+		public ContextMenuStatusChangedEventArgs(bool isOpen)
+		{
+			IsOpen = isOpen;
+		}
+
+		public virtual bool IsOpen { get; }
+	}
+
+	public class TorrentSpeedLimitsChangedEventArgs : EventArgs
+	{
+		public TorrentSpeedLimitsChangedEventArgs(int downloadLimit, int uploadLimit)
+		{
+			DownloadLimit = downloadLimit;
+			UploadLimit = uploadLimit;
+		}
+
+		public virtual int DownloadLimit { get; }
+		public virtual int UploadLimit { get; }
+	}
+
+	public class TorrentsFolderChangedEventArgs : EventArgs
+	{
+		public TorrentsFolderChangedEventArgs(string folder)
+		{
+			Folder = folder;
+		}
+
+		public virtual string Folder { get; }
+	}
+
+	public class PlayButtonClickedEventArgs : EventArgs
+	{
 	}
 }

@@ -25,7 +25,6 @@ using MediaPlayer.Win.Controls.Dialogs;
 using MediaInfo.DotNetWrapper;
 using MediaInfo.DotNetWrapper.Enumerations;
 using ltnet;
-using MediaPlayer.Shared.Components.TaskBar;
 using RangeTree;
 using Vlc.DotNet.Core;
 using Application = System.Windows.Application;

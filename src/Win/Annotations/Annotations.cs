@@ -78,4 +78,20 @@ namespace MediaPlayer.Win.Annotations
         /// </summary>
         IS_NOT_NULL = 3,
     }
+
+    /// <summary>
+    /// Marks a method that raises PropertyChanged for the property whose name it is given.
+    /// </summary>
+    [AttributeUsage(AttributeTargets.Method)]
+    public sealed class NotifyPropertyChangedInvocatorAttribute : Attribute
+    {
+    }
+
+    /// <summary>
+    /// Marks a value (here a method's result) that may be null.
+    /// </summary>
+    [AttributeUsage(AttributeTargets.Method | AttributeTargets.Parameter | AttributeTargets.Property | AttributeTargets.Field)]
+    public sealed class CanBeNullAttribute : Attribute
+    {
+    }
 }

@@ -15,11 +15,11 @@ using System.Windows.Markup;
 using System.Windows.Media;
 using MediaPlayer.Shared.Components;
 using MediaPlayer.Shared.Components.Parsers;
-using MediaPlayer.Shared.Controls;
-using MediaPlayer.Shared.Exceptions;
 using MediaPlayer.Shared.Models;
 using MediaPlayer.Win.Components;
 using NLog;
+using Gettext = MediaPlayer.Shared.Components.Gettext;
+using Timer = MediaPlayer.Shared.Components.Timer;
 
 namespace MediaPlayer.Win.Controls
 {

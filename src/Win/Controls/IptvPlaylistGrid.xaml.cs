@@ -163,7 +163,7 @@ namespace MediaPlayer.Win.Controls
             }
 
             var playlistItem = (PlaylistItem)item.Content;
-            _mainWindow.PlayerControl.MediaControlOverlay.ShowEpgBlock(playlistItem, EpgType.Iptv);
+            _mainWindow.PlayerControl.MediaControlOverlay.ShowEpgBlock(playlistItem, 2);
         }
 
         private void ListViewItem_MouseLeave(object sender, MouseEventArgs e)
@@ -176,7 +176,7 @@ namespace MediaPlayer.Win.Controls
             // Leaving an item puts the EPG block back to the playing item, but only while the
             // block is still showing.
             _mainWindow.PlayerControl.MediaControlOverlay.ShowEpgBlock(_mainWindow.PlayerControl.CurrentPlayItem,
-                EpgType.Iptv);
+                2);
         }
 
         private void ListViewItem_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)

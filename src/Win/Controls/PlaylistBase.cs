@@ -104,7 +104,7 @@ namespace MediaPlayer.Win.Controls
 
             var playlistItem = new PlaylistItem
             {
-                Name = type == PlaylistItem.Types.Local ? System.IO.Path.GetFileName(fileName) : uri.PathAndQuery,
+                Name = type == PlaylistItem.Types.File ? System.IO.Path.GetFileName(fileName) : uri.PathAndQuery,
                 File = fileName,
                 Uri = uri,
                 Type = type,
@@ -123,7 +123,7 @@ namespace MediaPlayer.Win.Controls
         /// <summary>
         /// Used as the per-playlist key in the non-global filters.
         /// </summary>
-        public string UriHash => (Uri?.OriginalString).StringToHash();
+        public string UriHash => Formatters.StringToHash(Uri?.OriginalString);
         public string EpgSource { get; set; }
 
         public Filters Filter { get; set; }

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Reflection;
 using System.Windows;
 using MediaPlayer.Shared.Components;
+using Gettext = MediaPlayer.Shared.Components.Gettext;
 
 namespace MediaPlayer.Win.Controls.Dialogs
 {

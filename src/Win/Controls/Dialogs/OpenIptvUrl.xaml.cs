@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using MediaPlayer.Shared.Components;
-using MediaPlayer.Shared.Data;
 
 namespace MediaPlayer.Win.Controls.Dialogs
 {

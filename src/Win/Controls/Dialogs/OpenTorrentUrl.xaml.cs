@@ -1,6 +1,5 @@
 using System.Windows;
 using MediaPlayer.Shared.Components;
-using MediaPlayer.Shared.Data;
 
 namespace MediaPlayer.Win.Controls.Dialogs
 {
