@@ -1,0 +1,112 @@
+using System;
+using System.Collections.Concurrent;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Threading.Tasks;
+using MediaPlayer.Shared.Components.Services;
+using MediaPlayer.Shared.Models;
+using Xunit;
+
+namespace MediaPlayer.Tests
+{
+    /// <summary>
+    /// The service is one instance for the process, so its tests run one after another.
+    /// </summary>
+    public class TorrentStreamServiceTests : IDisposable
+    {
+        private readonly string _folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+        private readonly TorrentStreamService _service = TorrentStreamService.Instance;
+        private readonly byte[] _content = Enumerable.Range(0, 5000).Select(x => (byte)x).ToArray();
+
+        public TorrentStreamServiceTests()
+        {
+            Directory.CreateDirectory(Path.Combine(_folder, "Movie"));
+            File.WriteAllBytes(Path.Combine(_folder, "Movie", "a b.mkv"), _content);
+            _service.Start(_folder);
+        }
+
+        public void Dispose()
+        {
+            _service.Stop();
+            Directory.Delete(_folder, true);
+        }
+
+        // The address TorrentPlaylist gives the item.
+        private Uri ItemUri => new Uri(new Uri("http://localhost:" + _service.Port), Path.Combine("Movie", "a b.mkv"));
+
+        private static HttpClient Client() => new HttpClient(new HttpClientHandler { Proxy = null, UseProxy = false }) { Timeout = TimeSpan.FromSeconds(30) };
+
+        [Fact]
+        public async Task Range_IsSentOnceThePlaylistSaysItIsDownloaded()
+        {
+            var asked = 0;
+            var results = new ConcurrentQueue<bool>();
+            EventHandler<TorrentStreamService.CheckRangeEventArgs> checkRange = (sender, e) =>
+            {
+                Assert.Equal(ItemUri, e.Uri);
+                _service.OnCheckRangeResult(e.Uri, e.LowerByte, e.UpperByte, ++asked > 1, e.Cts);
+            };
+            EventHandler<TorrentStreamService.CheckRangeResultEventArgs> checkRangeResult = (sender, e) => results.Enqueue(e.IsDownloaded);
+            _service.CheckRange += checkRange;
+            _service.CheckRangeResult += checkRangeResult;
+            try
+            {
+                using (var client = Client())
+                {
+                    var request = new HttpRequestMessage(HttpMethod.Get, ItemUri) { Headers = { Range = new RangeHeaderValue(1000, 1999) } };
+                    var response = await client.SendAsync(request);
+
+                    Assert.Equal(HttpStatusCode.PartialContent, response.StatusCode);
+                    Assert.Equal("bytes 1000-1999/5000", response.Content.Headers.ContentRange.ToString());
+                    Assert.Equal(_content.Skip(1000).Take(1000), await response.Content.ReadAsByteArrayAsync());
+                    Assert.Equal(new[] { false, true }, results.ToArray());
+                }
+            }
+            finally
+            {
+                _service.CheckRange -= checkRange;
+                _service.CheckRangeResult -= checkRangeResult;
+            }
+        }
+
+        [Fact]
+        public async Task MissingFile_IsNotFound()
+        {
+            using (var client = Client())
+            {
+                var response = await client.GetAsync(new Uri(ItemUri, "other.mkv"));
+
+                Assert.Equal(HttpStatusCode.NotFound, response.StatusCode);
+            }
+        }
+
+        [Fact]
+        public async Task WaitingRequest_EndsWhenItsItemStops()
+        {
+            EventHandler<TorrentStreamService.CheckRangeEventArgs> checkRange = (sender, e) =>
+                _service.OnCheckRangeResult(e.Uri, e.LowerByte, e.UpperByte, false, e.Cts);
+            _service.CheckRange += checkRange;
+            try
+            {
+                using (var client = Client())
+                {
+                    var body = client.GetByteArrayAsync(ItemUri);
+                    await Task.Delay(1000);
+                    Assert.False(body.IsCompleted);
+
+                    _service.OnPlaylistItemStateChanged(ItemUri, PlaylistItem.States.Stopped);
+
+                    Assert.Same(body, await Task.WhenAny(body, Task.Delay(10000)));
+                    await Assert.ThrowsAnyAsync<Exception>(() => body);
+                }
+            }
+            finally
+            {
+                _service.CheckRange -= checkRange;
+            }
+        }
+    }
+}
