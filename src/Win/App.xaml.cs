@@ -122,6 +122,9 @@ namespace MediaPlayer.Win {
                 AppDomain.CurrentDomain.UnhandledException += CurrentDomain_UnhandledException;
 
                 _trayIcon = (TaskbarIcon)FindResource("TrayIcon");
+                // An icon kept in the resources, not in a window, shows only once it is created;
+                // false leaves the app out of Efficiency Mode, since its window is shown.
+                _trayIcon.ForceCreate(false);
             }
         }
 

@@ -355,6 +355,27 @@ namespace MediaPlayer.Win.Controls
 			}
 		}
 
+		/// <summary>
+		/// Shows the pieces of the selected file in the main window's pieces window, which holds one
+		/// file at a time.
+		/// </summary>
+		private void ShowPieces_OnClick(object sender, RoutedEventArgs e)
+		{
+			if (!(Table.SelectedItem is PlaylistItem playlistItem))
+				return;
+
+			MainWindow.TorrentFilePiecesWindow?.Close();
+			MainWindow.TorrentFilePiecesWindow = new Window
+			{
+				Title = playlistItem.Name,
+				Content = new Windows.TorrentFilePieces(playlistItem),
+				Owner = MainWindow,
+				Width = 300,
+				Height = 500
+			};
+			MainWindow.TorrentFilePiecesWindow.Show();
+		}
+
 		private void TorrentStreamService_RangeRequest(object sender, RangeRequestEventArgs e)
 		{
 			var playlistItem = Items.Find(x => x.Uri == e.Uri);
