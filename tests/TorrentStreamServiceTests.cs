@@ -13,25 +13,36 @@ using Xunit;
 namespace MediaPlayer.Tests
 {
     /// <summary>
-    /// The service is one instance for the process, so its tests run one after another.
+    /// Serves a temporary folder for the tests of one class; the service is one instance for the
+    /// process, so it is started once rather than for each test.
     /// </summary>
-    public class TorrentStreamServiceTests : IDisposable
+    public sealed class StreamServerFixture : IDisposable
     {
-        private readonly string _folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
-        private readonly TorrentStreamService _service = TorrentStreamService.Instance;
-        private readonly byte[] _content = Enumerable.Range(0, 5000).Select(x => (byte)x).ToArray();
+        public readonly string Folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+        public readonly byte[] Content = Enumerable.Range(0, 5000).Select(x => (byte)x).ToArray();
 
-        public TorrentStreamServiceTests()
+        public StreamServerFixture()
         {
-            Directory.CreateDirectory(Path.Combine(_folder, "Movie"));
-            File.WriteAllBytes(Path.Combine(_folder, "Movie", "a b.mkv"), _content);
-            _service.Start(_folder);
+            Directory.CreateDirectory(Path.Combine(Folder, "Movie"));
+            File.WriteAllBytes(Path.Combine(Folder, "Movie", "a b.mkv"), Content);
+            TorrentStreamService.Instance.Start(Folder);
         }
 
         public void Dispose()
         {
-            _service.Stop();
-            Directory.Delete(_folder, true);
+            TorrentStreamService.Instance.Stop();
+            Directory.Delete(Folder, true);
+        }
+    }
+
+    public class TorrentStreamServiceTests : IClassFixture<StreamServerFixture>
+    {
+        private readonly TorrentStreamService _service = TorrentStreamService.Instance;
+        private readonly byte[] _content;
+
+        public TorrentStreamServiceTests(StreamServerFixture fixture)
+        {
+            _content = fixture.Content;
         }
 
         // The address TorrentPlaylist gives the item.
@@ -73,13 +84,26 @@ namespace MediaPlayer.Tests
         }
 
         [Fact]
-        public async Task MissingFile_IsNotFound()
+        public async Task RequestWithoutRange_GetsTheWholeFile_AndAMissingFileIsNotFound()
         {
-            using (var client = Client())
+            EventHandler<TorrentStreamService.CheckRangeEventArgs> checkRange = (sender, e) =>
+                _service.OnCheckRangeResult(e.Uri, e.LowerByte, e.UpperByte, true, e.Cts);
+            _service.CheckRange += checkRange;
+            try
             {
-                var response = await client.GetAsync(new Uri(ItemUri, "other.mkv"));
+                using (var client = Client())
+                {
+                    var response = await client.GetAsync(ItemUri);
+                    Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+                    Assert.Equal(_content, await response.Content.ReadAsByteArrayAsync());
 
-                Assert.Equal(HttpStatusCode.NotFound, response.StatusCode);
+                    response = await client.GetAsync(new Uri(ItemUri, "other.mkv"));
+                    Assert.Equal(HttpStatusCode.NotFound, response.StatusCode);
+                }
+            }
+            finally
+            {
+                _service.CheckRange -= checkRange;
             }
         }
 
