@@ -35,14 +35,29 @@ namespace MediaPlayer.Tests
         }
     }
 
-    public class TorrentStreamServiceTests : IClassFixture<StreamServerFixture>
+    public class TorrentStreamServiceTests : IClassFixture<StreamServerFixture>, IDisposable
     {
         private readonly TorrentStreamService _service = TorrentStreamService.Instance;
         private readonly byte[] _content;
+        /// <summary>
+        /// What the test, standing in for the playlist, answers to each CheckRange.
+        /// </summary>
+        private Func<TorrentStreamService.CheckRangeEventArgs, bool> _isDownloaded = e => true;
 
         public TorrentStreamServiceTests(StreamServerFixture fixture)
         {
             _content = fixture.Content;
+            _service.CheckRange += AnswerCheckRange;
+        }
+
+        public void Dispose()
+        {
+            _service.CheckRange -= AnswerCheckRange;
+        }
+
+        private void AnswerCheckRange(object sender, TorrentStreamService.CheckRangeEventArgs e)
+        {
+            _service.OnCheckRangeResult(e.Uri, e.LowerByte, e.UpperByte, _isDownloaded(e), e.Cts);
         }
 
         // The address TorrentPlaylist gives the item.
@@ -53,15 +68,14 @@ namespace MediaPlayer.Tests
         [Fact]
         public async Task Range_IsSentOnceThePlaylistSaysItIsDownloaded()
         {
-            var asked = 0;
-            var results = new ConcurrentQueue<bool>();
-            EventHandler<TorrentStreamService.CheckRangeEventArgs> checkRange = (sender, e) =>
+            var asked = new ConcurrentQueue<Uri>();
+            _isDownloaded = e =>
             {
-                Assert.Equal(ItemUri, e.Uri);
-                _service.OnCheckRangeResult(e.Uri, e.LowerByte, e.UpperByte, ++asked > 1, e.Cts);
+                asked.Enqueue(e.Uri);
+                return asked.Count > 1;
             };
+            var results = new ConcurrentQueue<bool>();
             EventHandler<TorrentStreamService.CheckRangeResultEventArgs> checkRangeResult = (sender, e) => results.Enqueue(e.IsDownloaded);
-            _service.CheckRange += checkRange;
             _service.CheckRangeResult += checkRangeResult;
             try
             {
@@ -73,12 +87,12 @@ namespace MediaPlayer.Tests
                     Assert.Equal(HttpStatusCode.PartialContent, response.StatusCode);
                     Assert.Equal("bytes 1000-1999/5000", response.Content.Headers.ContentRange.ToString());
                     Assert.Equal(_content.Skip(1000).Take(1000), await response.Content.ReadAsByteArrayAsync());
+                    Assert.Equal(new[] { ItemUri, ItemUri }, asked.ToArray());
                     Assert.Equal(new[] { false, true }, results.ToArray());
                 }
             }
             finally
             {
-                _service.CheckRange -= checkRange;
                 _service.CheckRangeResult -= checkRangeResult;
             }
         }
@@ -86,50 +100,32 @@ namespace MediaPlayer.Tests
         [Fact]
         public async Task RequestWithoutRange_GetsTheWholeFile_AndAMissingFileIsNotFound()
         {
-            EventHandler<TorrentStreamService.CheckRangeEventArgs> checkRange = (sender, e) =>
-                _service.OnCheckRangeResult(e.Uri, e.LowerByte, e.UpperByte, true, e.Cts);
-            _service.CheckRange += checkRange;
-            try
+            using (var client = Client())
             {
-                using (var client = Client())
-                {
-                    var response = await client.GetAsync(ItemUri);
-                    Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-                    Assert.Equal(_content, await response.Content.ReadAsByteArrayAsync());
+                var response = await client.GetAsync(ItemUri);
+                Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+                Assert.Equal(_content, await response.Content.ReadAsByteArrayAsync());
 
-                    response = await client.GetAsync(new Uri(ItemUri, "other.mkv"));
-                    Assert.Equal(HttpStatusCode.NotFound, response.StatusCode);
-                }
-            }
-            finally
-            {
-                _service.CheckRange -= checkRange;
+                response = await client.GetAsync(new Uri(ItemUri, "other.mkv"));
+                Assert.Equal(HttpStatusCode.NotFound, response.StatusCode);
             }
         }
 
         [Fact]
         public async Task WaitingRequest_EndsWhenItsItemStops()
         {
-            EventHandler<TorrentStreamService.CheckRangeEventArgs> checkRange = (sender, e) =>
-                _service.OnCheckRangeResult(e.Uri, e.LowerByte, e.UpperByte, false, e.Cts);
-            _service.CheckRange += checkRange;
-            try
-            {
-                using (var client = Client())
-                {
-                    var body = client.GetByteArrayAsync(ItemUri);
-                    await Task.Delay(1000);
-                    Assert.False(body.IsCompleted);
+            _isDownloaded = e => false;
 
-                    _service.OnPlaylistItemStateChanged(ItemUri, PlaylistItem.States.Stopped);
-
-                    Assert.Same(body, await Task.WhenAny(body, Task.Delay(10000)));
-                    await Assert.ThrowsAnyAsync<Exception>(() => body);
-                }
-            }
-            finally
+            using (var client = Client())
             {
-                _service.CheckRange -= checkRange;
+                var body = client.GetByteArrayAsync(ItemUri);
+                await Task.Delay(1000);
+                Assert.False(body.IsCompleted);
+
+                _service.OnPlaylistItemStateChanged(ItemUri, PlaylistItem.States.Stopped);
+
+                Assert.Same(body, await Task.WhenAny(body, Task.Delay(10000)));
+                await Assert.ThrowsAnyAsync<Exception>(() => body);
             }
         }
     }
