@@ -106,9 +106,9 @@ namespace MediaPlayer.Win.Controls
                         {
                             // A category not scrolled before starts at the top. Others return to
                             // the offset saved under their group name.
-                            double verticalOffset = !_verticalOffsetsDictionary.ContainsKey((string)selectedTab.Name)
+                            double verticalOffset = !_verticalOffsetsDictionary.ContainsKey((string)selectedTab.Name ?? "")
                                 ? 0
-                                : _verticalOffsetsDictionary[(string)selectedTab.Name];
+                                : _verticalOffsetsDictionary[(string)selectedTab.Name ?? ""];
                             scrollViewer.ScrollToVerticalOffset(verticalOffset);
 
                             break;
@@ -251,7 +251,7 @@ namespace MediaPlayer.Win.Controls
 
             if (TabControl.SelectedItem is CollectionViewGroup selectedTab)
             {
-                _verticalOffsetsDictionary[(string)selectedTab.Name] = scrollViewer.VerticalOffset;
+                _verticalOffsetsDictionary[(string)selectedTab.Name ?? ""] = scrollViewer.VerticalOffset;
             }
         }
 
@@ -297,7 +297,7 @@ namespace MediaPlayer.Win.Controls
 
                 if (TabControl.SelectedItem is CollectionViewGroup selectedTab)
                 {
-                    _verticalOffsetsDictionary[(string)selectedTab.Name] = scrollViewer.VerticalOffset;
+                    _verticalOffsetsDictionary[(string)selectedTab.Name ?? ""] = scrollViewer.VerticalOffset;
                 }
             }
         }

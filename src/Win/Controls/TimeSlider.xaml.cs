@@ -222,6 +222,9 @@ namespace MediaPlayer.Win.Controls
         void Slider_OnDragCompleted(object sender, DragCompletedEventArgs e)
         {
             _dragStarted = false;
+
+            _mainWindow.MediaPlayer.Time = (long)Slider.Value;
+            _lastSliderValueUpdate = Timer.Time;
         }
 
         public void OnTimeChanged(long time)
