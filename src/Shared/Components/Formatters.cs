@@ -18,7 +18,8 @@ namespace MediaPlayer.Shared.Components {
 
 		/// <summary>
 		/// Converts milliseconds to mm:ss, or to hh:mm:ss from one hour (3,600,000 ms) up;
-		/// 3,725,000 gives "01:02:05". Out-of-range input falls back to 00:00.
+		/// 3,725,000 gives "01:02:05", and a day or more counts on in hours, as "25:00:00".
+		/// Out-of-range input falls back to 00:00.
 		/// </summary>
 		public static string LongToTime (long value) {
 			TimeSpan time;
@@ -30,7 +31,7 @@ namespace MediaPlayer.Shared.Components {
 				time = TimeSpan.FromMilliseconds(value);
 			}
 
-			return value >= 3600000 ? $"{time.Hours:D2}:{time.Minutes:D2}:{time.Seconds:D2}" : $"{time.Minutes:D2}:{time.Seconds:D2}";
+			return value >= 3600000 ? $"{(int)time.TotalHours:D2}:{time.Minutes:D2}:{time.Seconds:D2}" : $"{time.Minutes:D2}:{time.Seconds:D2}";
 		}
 
 		/// <summary>

@@ -29,6 +29,7 @@ namespace MediaPlayer.Shared.Components
         private SQLiteConnection _dbConnection;
         private SQLiteCommand _c;
         private string _sql;
+        private bool _isRecovering;
 
         private LiteDb()
         {
@@ -61,7 +62,9 @@ namespace MediaPlayer.Shared.Components
             catch (Exception)
             {
                 // Second attempt: open without a password and set one, for a file that exists but
-                // was never given one.
+                // was never given one. A first connection that opened is closed, so it does not
+                // keep the file.
+                _dbConnection?.Dispose();
                 try
                 {
                     _dbConnection = new SQLiteConnection(_connectionDataNew);
@@ -130,7 +133,9 @@ namespace MediaPlayer.Shared.Components
 
         /// <summary>
         /// Closes the connection, clears the pools and runs the GC so the file handle is released
-        /// before the delete. It then restores from .bak and reconnects through Connection().
+        /// before the delete. It then restores from .bak and reconnects through Connection(). When
+        /// that reconnect fails too, the file and its backup can't be used, so an SQLiteException
+        /// is thrown rather than recovering again without end.
         /// </summary>
         private SQLiteConnection RecoverDb()
         {
@@ -140,6 +145,11 @@ namespace MediaPlayer.Shared.Components
             SQLiteConnection.ClearAllPools();
             GC.Collect();
             GC.WaitForPendingFinalizers();
+            if (_isRecovering)
+            {
+                throw new SQLiteException("The database can't be opened or restored from its backup.");
+            }
+
             try
             {
                 File.Delete(DatabaseName);
@@ -175,8 +185,15 @@ namespace MediaPlayer.Shared.Components
                 }
             }
 
-
-            return Connection();
+            _isRecovering = true;
+            try
+            {
+                return Connection();
+            }
+            finally
+            {
+                _isRecovering = false;
+            }
         }
 
         public SQLiteCommand Command(string sql)

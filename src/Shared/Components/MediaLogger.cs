@@ -28,12 +28,18 @@ namespace MediaPlayer.Shared.Components
             // Through the unique constraint, replaying a path replaces its row with a new time,
             // which moves it to the top.
             _sql = "REPLACE INTO medialogger (type, path) VALUES (@type, @path)";
-            _db.Command(_sql, new SQLiteParameter("@type", type), new SQLiteParameter("@path", path)).ExecuteNonQuery();
+            using (var command = _db.Command(_sql, new SQLiteParameter("@type", type), new SQLiteParameter("@path", path)))
+            {
+                command.ExecuteNonQuery();
+            }
 
             // Skips the 100 newest rows of this type and deletes the next 10. Each Add inserts at
             // most one row, so a type never keeps more than 100 rows.
             _sql = "DELETE FROM medialogger WHERE _rowid_ IN (SELECT _rowid_ FROM medialogger WHERE type = @type ORDER BY time DESC LIMIT 10 OFFSET 100)";
-            _db.Command(_sql, new SQLiteParameter("@type", type)).ExecuteNonQuery();
+            using (var command = _db.Command(_sql, new SQLiteParameter("@type", type)))
+            {
+                command.ExecuteNonQuery();
+            }
         }
 
         public List<string> Get(string type, int limit = 10)
@@ -72,13 +78,19 @@ namespace MediaPlayer.Shared.Components
         public string GetPrevious(string type, int offset = 1)
         {
             _sql = $"SELECT path FROM medialogger WHERE type = @type ORDER BY time DESC LIMIT 1 OFFSET { offset }";
-            return _db.Command(_sql, new SQLiteParameter("@type", type)).ExecuteScalar()?.ToString();
+            using (var command = _db.Command(_sql, new SQLiteParameter("@type", type)))
+            {
+                return command.ExecuteScalar()?.ToString();
+            }
         }
 
         public void Clear(string type)
         {
             _sql = "DELETE FROM medialogger WHERE type = @type";
-            _db.Command(_sql, new SQLiteParameter("@type", type)).ExecuteNonQuery();
+            using (var command = _db.Command(_sql, new SQLiteParameter("@type", type)))
+            {
+                command.ExecuteNonQuery();
+            }
         }
 
         private string TypeToSql(string type, List<SQLiteParameter> parameters)

@@ -373,6 +373,10 @@ namespace MediaPlayer.Shared.Models
         }
 
         private CancellationTokenSource _cancellationTokenSource;
+        /// <summary>
+        /// Counts the torrent plays, so a wait left from an earlier play sees that it is stale.
+        /// </summary>
+        private int _torrentPlayCount;
 
         #endregion
 
@@ -579,15 +583,17 @@ namespace MediaPlayer.Shared.Models
         /// </summary>
         public async void TorrentPlayAsync(bool isRestart = false)
         {
-            // Each play gets a fresh source. The previous one is replaced, not cancelled, here.
-            _cancellationTokenSource = new CancellationTokenSource();
+            // A wait still running from the play before a restart ends at its next pass.
+            var torrentPlay = ++_torrentPlayCount;
 
             #region Handle download
 
             // A restart skips HandleDownload because Stop(true) skips StopDownload, so the
-            // download from the first Play is still running.
+            // download from the first Play is still running. It keeps that play's source, which
+            // the next Stop then cancels; every other play gets a fresh one.
             if (!isRestart)
             {
+                _cancellationTokenSource = new CancellationTokenSource();
                 TorrentService.Instance.HandleDownload(TorrentHandle, TorrentPiecesMap, Name, _cancellationTokenSource);
             }
 
@@ -603,7 +609,7 @@ namespace MediaPlayer.Shared.Models
                 // deadlines to the last piece and to the first 50 MB. The loop therefore both
                 // polls and steers the download. Any exception from the body, cancellation
                 // included, ends the wait.
-                while (IsPlaying == true && (TorrentHandle.status().is_finished || !_cancellationTokenSource.IsCancellationRequested) && (Duration <= 0 || !IsTorrentPiecesRangeDownloaded(TorrentPiecesMap[1] - 1, TorrentPiecesMap[1], true)) || !IsTorrentPiecesRangeDownloaded(0, 52428800)) // 50 MB = 52428800 bytes
+                while (IsPlaying == true && torrentPlay == _torrentPlayCount && (TorrentHandle.status().is_finished || !_cancellationTokenSource.IsCancellationRequested) && (Duration <= 0 || !IsTorrentPiecesRangeDownloaded(TorrentPiecesMap[1] - 1, TorrentPiecesMap[1], true) || !IsTorrentPiecesRangeDownloaded(0, 52428800))) // 50 MB = 52428800 bytes
                 {
                     try
                     {
@@ -643,6 +649,12 @@ namespace MediaPlayer.Shared.Models
             }
 
             #endregion
+
+            // A stale wait leaves the item to the play that replaced it.
+            if (torrentPlay != _torrentPlayCount)
+            {
+                return;
+            }
 
             // Playback starts only once a duration has been read, and only while the item is still
             // wanted and the download was not cancelled unless the torrent is finished.

@@ -45,9 +45,9 @@ namespace MediaPlayer.Shared.Models {
 			storage = value;
 			OnPropertyChanged(propertyName);
 
-			// Title is computed and has no setter of its own, so a priority change must also
-			// announce Title.
-			if (propertyName == "Priority") {
+			// Title is computed and has no setter of its own, so an index or priority change must
+			// also announce Title.
+			if (propertyName == "Index" || propertyName == "Priority") {
 				OnPropertyChanged("Title");
 			}
 

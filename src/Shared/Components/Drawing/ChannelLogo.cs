@@ -116,8 +116,11 @@ namespace MediaPlayer.Shared.Components.Drawing
                     using (var stream = new FileStream(iconFile.OriginalString, FileMode.Create, FileAccess.Write,
                         FileShare.None, 10000, true))
                     {
-                        var data = surface.Snapshot().Encode(SKEncodedImageFormat.Png, 100);
-                        data.SaveTo(stream);
+                        using (var image = surface.Snapshot())
+                        using (var data = image.Encode(SKEncodedImageFormat.Png, 100))
+                        {
+                            data.SaveTo(stream);
+                        }
                     }
                 }
 
@@ -148,9 +151,11 @@ namespace MediaPlayer.Shared.Components.Drawing
                         return item;
                     }
                 }
+                // The extension is read from the path alone, so a query string such as "?v=2"
+                // stays out of the file name.
                 var cacheFile = Helpers.PathToUri(
                     Path.Combine(Defaults.DefaultIptvIconsFolder,
-                        Formatters.StringToHash(item.OriginalString) + Path.GetExtension(item.OriginalString)));
+                        Formatters.StringToHash(item.OriginalString) + Path.GetExtension(item.AbsolutePath)));
                 if (cacheFile == null)
                     return null;
                 var ffci = new FileInfo(cacheFile.OriginalString);
