@@ -1,13 +1,14 @@
 // Stand-in for the Windows API Code Pack's common file dialog, which no registry here serves.
 // It is a folder picker only, handing on to Windows Forms' FolderBrowserDialog; the README
 // names it.
+using System;
 using System.Windows.Forms;
 
 namespace Microsoft.WindowsAPICodePack.Dialogs
 {
     public enum CommonFileDialogResult { None, Ok, Cancel }
 
-    public class CommonOpenFileDialog
+    public class CommonOpenFileDialog : IDisposable
     {
         public string Title { get; set; }
         public bool IsFolderPicker { get; set; }
@@ -35,6 +36,13 @@ namespace Microsoft.WindowsAPICodePack.Dialogs
                 FileName = dialog.SelectedPath;
                 return CommonFileDialogResult.Ok;
             }
+        }
+
+        /// <summary>
+        /// Holds nothing to release: ShowDialog disposes its folder browser itself.
+        /// </summary>
+        public void Dispose()
+        {
         }
     }
 }

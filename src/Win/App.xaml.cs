@@ -64,10 +64,6 @@ namespace MediaPlayer.Win {
         }
 
         protected override void OnStartup(StartupEventArgs e) {
-            // base.OnStartup raises the Startup event, so App_Startup has already created the main
-            // window and handled the arguments before the code below runs.
-            base.OnStartup(e);
-
             var needShutdown = false;
             // Only these two exact switches are acted on here. Any other argument is ignored in
             // this loop.
@@ -116,7 +112,10 @@ namespace MediaPlayer.Win {
                 Current.Shutdown();
             }
             else {
-                // First time opened
+                // First time opened. base.OnStartup raises the Startup event, so App_Startup
+                // creates the main window and handles the arguments in this instance alone.
+                base.OnStartup(e);
+
                 Exit += (sender, args) => { _mutex?.Close(); };
                 DispatcherUnhandledException += App_DispatcherUnhandledException;
                 AppDomain.CurrentDomain.UnhandledException += CurrentDomain_UnhandledException;
@@ -135,9 +134,11 @@ namespace MediaPlayer.Win {
             // This also runs on first launch, because the stored version defaults to "". An empty
             // FileVersion never triggers the wipe.
             if (!string.IsNullOrWhiteSpace(VersionInfo.FileVersion) && !VersionInfo.FileVersion.Equals(Settings.Instance.Get("playerVersion", ""))) {
-                Settings.Instance.Set("playerVersion", VersionInfo.FileVersion);
                 try {
                     Directory.Delete(FolderManager.LocalApplicationDataFolder, true);
+                    // Saved only once the cached data is gone, so a failed delete is tried again
+                    // on the next start.
+                    Settings.Instance.Set("playerVersion", VersionInfo.FileVersion);
                 } catch (Exception ex) {
 
                 }
@@ -156,7 +157,7 @@ namespace MediaPlayer.Win {
             try {
                 // Everything sits in one try, so the first failure skips the remaining steps,
                 // including the torrent service stop and the folder delete.
-                if (_mainWindow.PlayerControl.VlcControl != null && _mainWindow.PlayerControl.CurrentPlayItem.Playlist.GetType() != typeof(Win.Controls.IptvPlaylist)) {
+                if (_mainWindow.PlayerControl.VlcControl != null && _mainWindow.PlayerControl.CurrentPlayItem?.Playlist.GetType() != typeof(Win.Controls.IptvPlaylist)) {
                     _mainWindow.PlayerControl.CurrentPlayItem?.Stop(false);
                 }
 

@@ -234,8 +234,7 @@ namespace MediaPlayer.Win {
 
         public static readonly RoutedUICommand PreviousButtonClick = new RoutedUICommand("PreviousButtonClick", "PreviousButtonClick", typeof(CustomCommands), new InputGestureCollection {
             new KeyGesture(Key.MediaPreviousTrack),
-            new KeyGesture(Key.Next),
-            new KeyGesture(Key.Next)
+            new KeyGesture(Key.Prior)
         });
         public static void PreviousButtonClickCommand_CanExecute(object sender, CanExecuteRoutedEventArgs e) {
             e.CanExecute = true;
@@ -247,7 +246,7 @@ namespace MediaPlayer.Win {
 
         public static readonly RoutedUICommand NextButtonClick = new RoutedUICommand("NextButtonClick", "NextButtonClick", typeof(CustomCommands), new InputGestureCollection {
             new KeyGesture(Key.MediaNextTrack),
-            new KeyGesture(Key.Prior)
+            new KeyGesture(Key.Next)
         });
         public static void NextButtonClickCommand_CanExecute(object sender, CanExecuteRoutedEventArgs e) {
             e.CanExecute = true;

@@ -523,9 +523,19 @@ namespace MediaPlayer.Win
 							System.Threading.Thread.Sleep(500);
 						}
 
+						// The number is taken and both fields are reset on the UI thread, where the
+						// digits are typed, so the next digit starts a new number and a new wait.
+						var channelNumber = 0;
+						Dispatcher.Invoke(() =>
+						{
+							channelNumber = _iptvChannelNumber;
+							_iptvChannelNumber = 0;
+							_keyDownWaitUntil = DateTime.MinValue;
+						});
+
 						// Channel numbers start at 1. Channel 0, or a number past the end of the
 						// list, gives a null item here and shows "Channel not found".
-						PlaylistItem playlistItem = Playlist.IptvPlaylist.Items.ElementAtOrDefault(_iptvChannelNumber - 1);
+						PlaylistItem playlistItem = Playlist.IptvPlaylist.Items.ElementAtOrDefault(channelNumber - 1);
 						if (playlistItem != null)
 						{
 							Dispatcher.BeginInvoke(new Action(async () =>
@@ -540,11 +550,6 @@ namespace MediaPlayer.Win
 								Notifier.Instance.Show("NotifierBlock", Lc._("Channel not found"), Notifier.Types.Unsuccess, 10000);
 							}));
 						}
-
-						// Resetting both fields lets the next digit start a new number and a new
-						// wait.
-						_iptvChannelNumber = 0;
-						_keyDownWaitUntil = DateTime.MinValue;
 					});
 
 				}

@@ -321,7 +321,8 @@ namespace MediaPlayer.Win.Components
             // whatever the result.
             mainWindow.BlockFullScreen = true;
 
-            var dialog = new CommonOpenFileDialog
+            // Disposed once it closes, with the shell dialog it holds.
+            using (var dialog = new CommonOpenFileDialog
             {
                 Title = title,
                 IsFolderPicker = true,
@@ -336,10 +337,11 @@ namespace MediaPlayer.Win.Components
                 EnsureValidNames = true,
                 Multiselect = false,
                 ShowPlacesList = true
-            };
-
-            if (dialog.ShowDialog() == CommonFileDialogResult.Ok)
-                formField.Text = dialog.FileName;
+            })
+            {
+                if (dialog.ShowDialog() == CommonFileDialogResult.Ok)
+                    formField.Text = dialog.FileName;
+            }
 
             mainWindow.BlockFullScreen = false;
             // Hands focus back to DialogWindow after the picker closes.

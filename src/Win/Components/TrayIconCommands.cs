@@ -73,7 +73,7 @@ namespace MediaPlayer.Win.Components
                         }
 
                         // Clears any app-wide cursor override on both hide and show.
-                        Mouse.OverrideCursor = Cursors.Arrow;
+                        Mouse.OverrideCursor = null;
                     }
                 };
             }

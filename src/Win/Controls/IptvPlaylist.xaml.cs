@@ -186,23 +186,25 @@ namespace MediaPlayer.Win.Controls
 
         private async void IptvPlaylist_Loaded(object sender, RoutedEventArgs e)
         {
-            // The restore below runs only on the first Loaded event. It is also skipped if a list
-            // was opened before this control loaded.
+            // The restore below runs only on the first Loaded event.
             if (!_isFirstRunLoaded)
             {
                 return;
             }
             _isFirstRunLoaded = false;
 
-            if (Items.Count > 0)
+            // A list opened before this control loaded is kept, and the EPG update that its open
+            // left until now starts; its saved filter and the filter menu are restored below.
+            var isOpenedBeforeLoad = Items.Count > 0;
+            if (isOpenedBeforeLoad)
             {
-                return;
+                OnIptvPlaylistOpened();
             }
 
             var resumePlayback = Settings.Instance.Get("continueLastIptvPlaylistPlayback", "true") == "true";
             var autoPlayLastPlaylist = Settings.Instance.Get("autoStartLastIptvPlaylistPlayback", "false") == "true";
 
-            if (Settings.Instance.Get("autoLoadLastIptvPlaylist", "true") == "true")
+            if (!isOpenedBeforeLoad && Settings.Instance.Get("autoLoadLastIptvPlaylist", "true") == "true")
             {
                 string lastIptvPlaylist = Settings.Instance.Get("lastIptvPlaylist", "");
                 if (!string.IsNullOrWhiteSpace(lastIptvPlaylist))
@@ -254,9 +256,9 @@ namespace MediaPlayer.Win.Controls
                 }
             }
 
-            if (!Items.Any())
+            if (isOpenedBeforeLoad || !Items.Any())
             {
-                // The saved filter is applied on both paths, with or without channels, before the
+                // The saved filter is applied on every path, with or without channels, before the
                 // menu below reads it.
                 Filter = (Filters)Enum.Parse(typeof(Filters), Settings.Instance.Get("iptvPlaylistFilter", Filters.ShowAll.ToString()));
                 ItemsView.Refresh();
@@ -273,7 +275,13 @@ namespace MediaPlayer.Win.Controls
 
         public async void RunEpgUpdater(CancellationTokenSource cancellationTokenSource)
         {
-            // Only one update may run at a time, and a cancelled token never starts one.
+            // Only one update may run at a time. A newer one waits for the one before it, which
+            // its starter has cancelled, to end; a cancelled token never starts one.
+            while (EpgUpdaterIsRunning && cancellationTokenSource?.IsCancellationRequested == false)
+            {
+                await Task.Delay(500);
+            }
+
             if (EpgUpdaterIsRunning || cancellationTokenSource == null || cancellationTokenSource.IsCancellationRequested)
             {
                 return;
@@ -295,7 +303,7 @@ namespace MediaPlayer.Win.Controls
                 var epgSourcesString = Settings.Instance.Get("iptvEpgSources", "").Trim();
                 // Sources are separated by " || " with spaces around it, as in "a.xml ||
                 // b.xml.gz". Blank entries are skipped in the loop.
-                var epgSources = epgSourcesString.Split(new string[] { " || " }, StringSplitOptions.None);
+                var epgSources = epgSourcesString.Split(new string[] { " || " }, StringSplitOptions.RemoveEmptyEntries);
                 var sourcesList = new List<string>(epgSources);
 
                 if (!string.IsNullOrWhiteSpace(EpgSource) && Settings.Instance.Get("useIptvPlaylistIncludedEpgSource", "true") == "true")
@@ -437,9 +445,16 @@ namespace MediaPlayer.Win.Controls
                     }
                 });
             }
-            catch (Exception e) { /* ignored */ }
+            catch (Exception e)
+            {
+                Notifier.Instance.Show("NotifierBlock", Gettext.Lc._("Unable to load EPG for IPTV playlist"), Notifier.Types.Unsuccess, 10000);
+            }
             EpgUpdaterIsRunning = false;
-            EpgUpdaterCancellationTokenSource = null;
+            // A newer update's source, set while this one ran, is kept.
+            if (EpgUpdaterCancellationTokenSource == cancellationTokenSource)
+            {
+                EpgUpdaterCancellationTokenSource = null;
+            }
         }
 
         private void CreateFilterButtonContextMenu()

@@ -383,10 +383,11 @@ namespace MediaPlayer.Win.Controls
             }
 
             Width = _mainWindow.PlayerControl.MediaControlOverlay.ActualWidth;
-            TabControl.Width =
+            // Clamped at 0: a size below zero throws.
+            TabControl.Width = System.Math.Max(0,
                 _mainWindow.PlayerControl.MediaControlOverlay.ActualWidth -
-                40;
-            TabControl.Height = _mainWindow.PlayerControl.MediaControlOverlay.ActualHeight - 280;
+                40);
+            TabControl.Height = System.Math.Max(0, _mainWindow.PlayerControl.MediaControlOverlay.ActualHeight - 280);
 
             // ReSharper disable once InvertIf
             if (_mainWindow.PlayerControl.MediaControlOverlay.WatchedChannels.IsVisible)

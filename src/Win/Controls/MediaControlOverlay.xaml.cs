@@ -239,9 +239,10 @@ namespace MediaPlayer.Win.Controls
             TorrentStatBlock.Visibility = Visibility.Hidden;
             EpgBlock.Visibility = Visibility.Hidden;
 
-            if (e.PlaylistItem == null) return;
-
+            // Set before the check below, so that with no item the old one is not kept.
             _currentPlayItem = e.PlaylistItem;
+
+            if (e.PlaylistItem == null) return;
 
             _currentPlayItem.PropertyChanged += CurrentPlayItem_PropertyChanged;
 

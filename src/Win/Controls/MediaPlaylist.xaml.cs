@@ -29,18 +29,18 @@ namespace MediaPlayer.Win.Controls
         }
 
         /// <summary>
-        /// Headers are set by display position, so reordering columns changes which header each
-        /// gets.
+        /// Headers are set by each column's place in Columns, which reordering them on screen does
+        /// not change.
         /// </summary>
         void MediaPlaylist_Loaded(object sender, RoutedEventArgs e)
         {
             foreach (var column in PlaylistTable.Columns)
             {
-                if (column.DisplayIndex == 0)
+                if (PlaylistTable.Columns.IndexOf(column) == 0)
                 {
                     column.Header = Lc._("Name");
                 }
-                else if (column.DisplayIndex == 1)
+                else if (PlaylistTable.Columns.IndexOf(column) == 1)
                 {
                     column.Header = Lc._("Duration");
                 }

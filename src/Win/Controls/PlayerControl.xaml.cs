@@ -172,6 +172,12 @@ namespace MediaPlayer.Win.Controls
             }
             catch (Exception ex)
             {
+                // No player is left behind, so callers see VlcControl or MediaPlayer null, and the
+                // user is told.
+                VlcControl?.Dispose();
+                VlcControl = null;
+                MediaPlayer = null;
+                Notifier.Instance.Show("NotifierBlock", Lc._("Unable to start the player"), Notifier.Types.Error, 10000);
             }
         }
 
@@ -435,10 +441,9 @@ namespace MediaPlayer.Win.Controls
 
             if (CurrentPlayItem?.State != PlaylistItem.States.Error) CurrentPlayItem.State = PlaylistItem.States.Ended;
 
-            // Because && binds tighter than ||, the retry cap limits only the IPTV branch.
-            // Stopping more than 5 s early always restarts the item: with Length 600000 ms and
-            // Time 590000 ms, 595000 > 590000, so it restarts.
-            if (CurrentPlayItem?.State == PlaylistItem.States.Ended && (MediaPlayer.Length - 5000 > MediaPlayer.Time || CurrentPlayItem?.Playlist.GetType() == typeof(IptvPlaylist) && _currentPlayItemRetriesCount < 5))
+            // An item that stops more than 5 s early, or any IPTV item, is restarted up to five
+            // times: with Length 600000 ms and Time 590000 ms, 595000 > 590000, so it restarts.
+            if (CurrentPlayItem?.State == PlaylistItem.States.Ended && (MediaPlayer.Length - 5000 > MediaPlayer.Time || CurrentPlayItem?.Playlist.GetType() == typeof(IptvPlaylist)) && _currentPlayItemRetriesCount < 5)
             {
                 // Reset to 0 whenever CurrentPlayItemChanged fires.
                 _currentPlayItemRetriesCount++;

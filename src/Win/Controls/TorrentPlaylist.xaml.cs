@@ -102,8 +102,8 @@ namespace MediaPlayer.Win.Controls
 		}
 
 		/// <summary>
-		/// Returns the torrent name on success. Returns null on any failure, and all exceptions are
-		/// swallowed here.
+		/// Returns the torrent name on success. Returns null on any failure, which the user is told
+		/// of; no exception leaves here.
 		/// </summary>
 		public async Task<string> AddItemAsync(string fileName, TorrentService.TorrentTypes type)
 		{
@@ -207,7 +207,7 @@ namespace MediaPlayer.Win.Controls
 			}
 			catch (Exception)
 			{
-				
+				Notifier.Instance.Show("NotifierBlock", Lc._("Unable to load torrent"), Notifier.Types.Unsuccess, 10000);
 			}
 			return null;
 		}

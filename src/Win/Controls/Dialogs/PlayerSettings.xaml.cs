@@ -89,6 +89,8 @@ namespace MediaPlayer.Win.Controls.Dialogs
             EnableIptvChannelsLog.Unchecked += EnableIptvChannelsLog_Checked;
             ShowIptvWatchedChannelsPanel.IsChecked =
                 bool.Parse(Settings.Instance.Get("showIptvWatchedChannelsPanel", "true"));
+            ShowIptvWatchedChannelsPanel.IsEnabled = EnableIptvChannelsLog?.IsChecked != null &&
+                                                     EnableIptvChannelsLog.IsChecked == true;
             IptvChannelsLogLength.NumberValue =
                 int.Parse(Settings.Instance.Get("iptvChannelsLogLength", "100"), CultureInfo.InvariantCulture);
             IptvChannelsLogIgnoredCategories.Text = Settings.Instance.Get("iptvChannelsLogIgnoredCategories", "");

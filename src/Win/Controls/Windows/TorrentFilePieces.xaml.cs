@@ -19,7 +19,9 @@ namespace MediaPlayer.Win.Controls.Windows
         {
             _playlistItem = playlistItem;
             InitializeComponent();
-            Timer.Instance.Tick += Timer_Tick;
+            // Ticks only while shown, so a closed window is not kept alive by the timer.
+            Loaded += (sender, args) => Timer.Instance.Tick += Timer_Tick;
+            Unloaded += (sender, args) => Timer.Instance.Tick -= Timer_Tick;
             Pieces = new ObservableCollection<TorrentFilePiece>();
             PiecesList.ItemsSource = Pieces;
             // Non-torrent items, or items without a handle, leave the list empty.
