@@ -27,7 +27,7 @@ namespace MediaPlayer.Shared.Components
         private readonly string _connectionDataNew = $"Data Source={ DatabaseName };Version=3;";
 
         private SQLiteConnection _dbConnection;
-        private SQLiteCommand _c;
+        private SQLiteCommand _command;
         private string _sql;
         private bool _isRecovering;
 
@@ -95,28 +95,28 @@ namespace MediaPlayer.Shared.Components
             // The schema is created on every fresh open, including the open after RecoverDb, so a
             // restored or empty file always gets its tables.
             _sql = @"CREATE TABLE IF NOT EXISTS settings (name VARCHAR(100) PRIMARY KEY, value VARCHAR(500) NOT NULL);";
-            _c = new SQLiteCommand(_sql, _dbConnection);
-            _c.ExecuteNonQuery();
+            _command = new SQLiteCommand(_sql, _dbConnection);
+            _command.ExecuteNonQuery();
 
             // ON CONFLICT REPLACE keeps one row per type and path. Re-adding a path replaces the
             // row, and its time gets the current default again.
             _sql = @"CREATE TABLE IF NOT EXISTS medialogger (type VARCHAR(50), path VARCHAR(250), time DATETIME DEFAULT CURRENT_TIMESTAMP, UNIQUE (type, path) ON CONFLICT REPLACE);";
             _sql += @"CREATE INDEX IF NOT EXISTS medialogger_type ON medialogger (type);";
             _sql += @"CREATE INDEX IF NOT EXISTS medialogger_time ON medialogger (time);";
-            _c = new SQLiteCommand(_sql, _dbConnection);
-            _c.ExecuteNonQuery();
+            _command = new SQLiteCommand(_sql, _dbConnection);
+            _command.ExecuteNonQuery();
 
             _sql = @"CREATE TABLE IF NOT EXISTS lists (item VARCHAR(500), type VARCHAR(25), playlist VARCHAR(50), playlist_type VARCHAR(25), UNIQUE (item, type, playlist, playlist_type) ON CONFLICT REPLACE);";
             _sql += @"CREATE INDEX IF NOT EXISTS lists_item ON lists (item);";
             _sql += @"CREATE INDEX IF NOT EXISTS lists_type ON lists (type);";
             _sql += @"CREATE INDEX IF NOT EXISTS lists_playlist ON lists (playlist);";
             _sql += @"CREATE INDEX IF NOT EXISTS lists_playlist_type ON lists (playlist_type);";
-            _c = new SQLiteCommand(_sql, _dbConnection);
-            _c.ExecuteNonQuery();
+            _command = new SQLiteCommand(_sql, _dbConnection);
+            _command.ExecuteNonQuery();
             
             _sql = @"CREATE TABLE IF NOT EXISTS truefalse (name VARCHAR(100) PRIMARY KEY, value VARCHAR(5) NOT NULL);";
-            _c = new SQLiteCommand(_sql, _dbConnection);
-            _c.ExecuteNonQuery();
+            _command = new SQLiteCommand(_sql, _dbConnection);
+            _command.ExecuteNonQuery();
 
             return _dbConnection;
         }
@@ -124,8 +124,8 @@ namespace MediaPlayer.Shared.Components
         private bool CheckIntegrity()
         {
             _sql = @"PRAGMA integrity_check;";
-            _c = new SQLiteCommand(_sql, _dbConnection);
-            var result = _c.ExecuteScalar();
+            _command = new SQLiteCommand(_sql, _dbConnection);
+            var result = _command.ExecuteScalar();
             // A healthy database answers with a single "ok" row. Any other first row counts as
             // damaged.
             return result?.ToString() == "ok";

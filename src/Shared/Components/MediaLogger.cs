@@ -97,11 +97,11 @@ namespace MediaPlayer.Shared.Components
         {
             var types = type.Split(new[] { " || " }, StringSplitOptions.RemoveEmptyEntries);
             var typesQuery = new List<string>();
-            foreach (var typo in types)
+            foreach (var typeName in types)
             {
                 var parameterName = "@type" + typesQuery.Count;
                 typesQuery.Add($"type LIKE { parameterName }");
-                parameters.Add(new SQLiteParameter(parameterName, typo));
+                parameters.Add(new SQLiteParameter(parameterName, typeName));
             }
 
             return string.Join(" OR ", typesQuery.ToArray());

@@ -33,7 +33,7 @@ namespace MediaPlayer.Shared.Components
             }
         }
 
-        public string Get(string name, string v = "")
+        public string Get(string name, string defaultValue = "")
         {
             if (_data.TryGetValue(name, out string value))
             {
@@ -43,7 +43,7 @@ namespace MediaPlayer.Shared.Components
             _sql = "SELECT value FROM settings WHERE name = @name LIMIT 1";
             // A miss queries the database and caches the result, or the given default when no row
             // exists. Later calls with another default still get the first cached value.
-            _data[name] = _db.Command(_sql, new SQLiteParameter("@name", name)).ExecuteScalar()?.ToString() ?? v;
+            _data[name] = _db.Command(_sql, new SQLiteParameter("@name", name)).ExecuteScalar()?.ToString() ?? defaultValue;
             return _data[name];
         }
 

@@ -35,10 +35,10 @@ namespace MediaPlayer.Shared.Components
             }
         }
 
-        public bool Get(string name, bool v)
+        public bool Get(string name, bool defaultValue)
         {
-            // An unknown name returns v without caching it, unlike Settings.Get.
-            return _data.TryGetValue(name, out var value) ? value : v;
+            // An unknown name returns defaultValue without caching it, unlike Settings.Get.
+            return _data.TryGetValue(name, out var value) ? value : defaultValue;
         }
 
         public void Set(string name, bool value)

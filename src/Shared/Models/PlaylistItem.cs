@@ -273,9 +273,9 @@ namespace MediaPlayer.Shared.Models
                     return _logoImage;
                 }
 
-                var memoryCachedLogo = ChannelLogo.Instance.Create(_name);
+                var placeholderLogo = ChannelLogo.Instance.Create(_name);
 
-                _logoImage = memoryCachedLogo != null ? ChannelLogo.Instance.GetImage(memoryCachedLogo) : null;
+                _logoImage = placeholderLogo != null ? ChannelLogo.Instance.GetImage(placeholderLogo) : null;
 
                 // Not awaited. The fetched logo arrives later through the setter, which raises
                 // PropertyChanged for bindings.
@@ -433,12 +433,12 @@ namespace MediaPlayer.Shared.Models
         /// </summary>
         public override bool Equals(object obj)
         {
-            if (!(obj is PlaylistItem b))
+            if (!(obj is PlaylistItem other))
             {
                 return false;
             }
 
-            return Name == b.Name && Uri == b.Uri;
+            return Name == other.Name && Uri == other.Uri;
         }
 
         public override int GetHashCode()
@@ -553,20 +553,20 @@ namespace MediaPlayer.Shared.Models
                         // A comma-separated list. Entries are trimmed and compared ignoring case,
                         // so "News, Sport" skips the category "sport".
                         var categories = Settings.Instance.Get("iptvChannelsLogIgnoredCategories", "").ToLower().Split(',');
-                        var indexOf = false;
+                        var isIgnoredCategory = false;
 
                         foreach (var category in categories)
                         {
                             if (string.Equals(category.Trim(), Category, StringComparison.InvariantCultureIgnoreCase))
                             {
 
-                                indexOf = true;
+                                isIgnoredCategory = true;
 
                                 break;
                             }
                         }
 
-                        if (!indexOf)
+                        if (!isIgnoredCategory)
                         {
                             MediaLogger.Instance.Add("iptv-channel", Name);
                         }
