@@ -25,8 +25,7 @@ namespace MediaPlayer.Shared.Components {
 				}
 
 				using (HttpClient httpClient = new HttpClient (Defaults.GetHttpClientHandler ())) {
-					HttpResponseMessage httpResponseMessage;
-					httpResponseMessage = await httpClient.GetAsync (requestUri);
+					HttpResponseMessage httpResponseMessage = await httpClient.GetAsync (requestUri);
 					if (!httpResponseMessage.IsSuccessStatusCode) {
 						return false;
 					}

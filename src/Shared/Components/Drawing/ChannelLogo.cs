@@ -77,15 +77,15 @@ namespace MediaPlayer.Shared.Components.Drawing
                 // Collapsing runs of spaces keeps Split from yielding empty words between two
                 // names; a leading space still gives an empty first word, which the check below
                 // rejects.
-                var ar = Regex.Replace(text, @"[ ]{2,}", " ", RegexOptions.None).Split(' ');
+                var words = Regex.Replace(text, @"[ ]{2,}", " ", RegexOptions.None).Split(' ');
 
                 // Two words whose second starts with a letter or digit give initials, e.g. "Sky
                 // News" becomes "SN". Otherwise hyphens are dropped and the first two characters
                 // kept, e.g. "E-4" becomes "E4"; a one-character name stays one character.
-                if (ar.Length > 1 && ar[0].Length > 0 && ar[1].Length > 0 &&
-                    char.IsLetterOrDigit(Convert.ToChar(ar[1].Substring(0, 1))))
+                if (words.Length > 1 && words[0].Length > 0 && words[1].Length > 0 &&
+                    char.IsLetterOrDigit(words[1][0]))
                 {
-                    text = ar[0].Substring(0, 1) + ar[1].Substring(0, 1);
+                    text = words[0].Substring(0, 1) + words[1].Substring(0, 1);
                 }
                 else
                 {
@@ -144,9 +144,9 @@ namespace MediaPlayer.Shared.Components.Drawing
                 if (string.IsNullOrWhiteSpace(FolderManager.IptvIconsFolder)) return null;
                 if (!string.IsNullOrWhiteSpace(item.OriginalString) && item.IsFile)
                 {
-                    var ffex = new FileInfo(item.OriginalString);
+                    var itemFileInfo = new FileInfo(item.OriginalString);
                     // An empty file counts as missing.
-                    if (ffex.Exists && ffex.Length > 0)
+                    if (itemFileInfo.Exists && itemFileInfo.Length > 0)
                     {
                         return item;
                     }
@@ -158,8 +158,8 @@ namespace MediaPlayer.Shared.Components.Drawing
                         Formatters.StringToHash(item.OriginalString) + Path.GetExtension(item.AbsolutePath)));
                 if (cacheFile == null)
                     return null;
-                var ffci = new FileInfo(cacheFile.OriginalString);
-                if (ffci.Exists && ffci.Length > 0)
+                var cacheFileInfo = new FileInfo(cacheFile.OriginalString);
+                if (cacheFileInfo.Exists && cacheFileInfo.Length > 0)
                 {
                     return cacheFile;
                 }
@@ -172,8 +172,7 @@ namespace MediaPlayer.Shared.Components.Drawing
                     _iconsDictionary.Add(item.GetHashCode(), 1);
                     try
                     {
-                        var r = await Downloader.DownloadAsync(item, cacheFile.OriginalString);
-                        if (r)
+                        if (await Downloader.DownloadAsync(item, cacheFile.OriginalString))
                         {
                             return cacheFile;
                         }
