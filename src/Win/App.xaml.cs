@@ -198,11 +198,10 @@ namespace MediaPlayer.Win {
         /// request is limited to 10 seconds, and every exception is swallowed.
         /// </summary>
         private async void SendTrace(string handler, string trace) {
-            var versionInfo = FileVersionInfo.GetVersionInfo(Assembly.GetEntryAssembly().Location);
             var values = new Dictionary<string, string>
             {
                 { "guid", Defaults.GetGuid() },
-                { "version", versionInfo.ProductVersion },
+                { "version", VersionInfo.ProductVersion },
                 { "os", Defaults.GetOs() },
                 { "osversion", Environment.OSVersion.VersionString },
                 { "handler", handler },

@@ -106,18 +106,18 @@ namespace MediaPlayer.Win
 		public MainWindow()
 		{
 
-			var magnetWatcher = new FileSystemWatcher
+			var argsWatcher = new FileSystemWatcher
 			{
 				Path = FolderManager.ApplicationDataFolder,
 				Filter = "args"
 			};
 			// FileSystemWatcher raises Created on a worker thread, so GetArgs is marshalled to the
 			// UI thread.
-			magnetWatcher.Created += (sender, args) =>
+			argsWatcher.Created += (sender, args) =>
 			{
 				Dispatcher.BeginInvoke(new Action(GetArgs));
 			};
-			magnetWatcher.EnableRaisingEvents = true;
+			argsWatcher.EnableRaisingEvents = true;
 
 			InitializeComponent();
 			Loaded += MainWindow_Loaded;
@@ -177,8 +177,8 @@ namespace MediaPlayer.Win
 			{
 				// InvariantCulture keeps the stored width readable whatever the current locale.
 				// Anything below 400 is raised to the column's minimum.
-				double playlistWidth = Convert.ToDouble(Settings.Instance.Get("playlistWidth", 400.ToString(CultureInfo.InvariantCulture)), CultureInfo.InvariantCulture);
-				MainGrid.ColumnDefinitions[2].Width = new GridLength(playlistWidth < 400 ? 400 : playlistWidth);
+				double playlistWidth = Convert.ToDouble(Settings.Instance.Get("playlistWidth", Defaults.PlaylistWidth.ToString(CultureInfo.InvariantCulture)), CultureInfo.InvariantCulture);
+				MainGrid.ColumnDefinitions[2].Width = new GridLength(playlistWidth < Defaults.PlaylistWidth ? Defaults.PlaylistWidth : playlistWidth);
 			}
 
 			if (Settings.Instance.Get("playlistLock", "false") == "true" && !PlaylistLock)
@@ -275,22 +275,21 @@ namespace MediaPlayer.Win
 			// The timestamp is set before the request, so a failed ping waits the full 10 minutes
 			// before Timer_Tick tries again.
 			_lastPingServerTime = DateTime.Now;
-			FileVersionInfo fileVersionInfo = FileVersionInfo.GetVersionInfo(Assembly.GetEntryAssembly().Location);
 			Dictionary<string, string> post = new Dictionary<string, string>
 			{
 				{ "guid", Defaults.GetGuid() },
-				{"version", fileVersionInfo.ProductVersion },
+				{"version", App.VersionInfo.ProductVersion },
 				{ "os", Defaults.GetOs() },
 				{ "osversion", Environment.OSVersion.VersionString },
 				{ "windowState", WindowState.ToString()},
 				{"windowVisibility", Visibility.ToString() },
 				{ "locale", CultureInfo.Name }
 			};
-			if ((TabItem)Playlist.TabControl?.SelectedItem != null)
+			if (Playlist.TabControl?.SelectedItem != null)
 			{
 				post.Add("playlistControl", ((TabItem)Playlist.TabControl.SelectedItem).Name);
 			}
-			if (PlayerControl.VlcControl != null && (VlcMediaPlayer)MediaPlayer != null)
+			if (PlayerControl.VlcControl != null && MediaPlayer != null)
 			{
 				post.Add("playerState", MediaPlayer.State.ToString());
 			}
@@ -314,9 +313,7 @@ namespace MediaPlayer.Win
 					while (!response.Contains("ok!") && attempts < 5)
 					{
 						HttpResponseMessage httpResponseMessage = await httpClient.PostAsync("https://ping.mediaplayer.example", content);
-						HttpResponseMessage message = httpResponseMessage;
-						string text = await message.Content.ReadAsStringAsync();
-						response = text;
+						response = await httpResponseMessage.Content.ReadAsStringAsync();
 						attempts++;
 					}
 				}
@@ -452,7 +449,7 @@ namespace MediaPlayer.Win
 		{
 			// This keeps at least 300 px for the player column. The 700 px minimum window width
 			// allows a playlist of at most 400 px, which equals its MinWidth.
-			MainGrid.ColumnDefinitions[2].MaxWidth = e.NewSize.Width - 300;
+			MainGrid.ColumnDefinitions[2].MaxWidth = e.NewSize.Width - Defaults.PlaylistMaxWidthMinus;
 		}
 
 		private void MainWindow_StateChanged(object sender, EventArgs e)
@@ -1119,8 +1116,8 @@ namespace MediaPlayer.Win
 				{
 					Settings.Instance.Set("playlistVisibility", "visible");
 				}
-				double playlistWidth = Convert.ToDouble(Settings.Instance.Get("playlistWidth", 400.ToString(CultureInfo.InvariantCulture)), CultureInfo.InvariantCulture);
-				MainGrid.ColumnDefinitions[2].Width = new GridLength(playlistWidth < 400 ? 400 : playlistWidth);
+				double playlistWidth = Convert.ToDouble(Settings.Instance.Get("playlistWidth", Defaults.PlaylistWidth.ToString(CultureInfo.InvariantCulture)), CultureInfo.InvariantCulture);
+				MainGrid.ColumnDefinitions[2].Width = new GridLength(playlistWidth < Defaults.PlaylistWidth ? Defaults.PlaylistWidth : playlistWidth);
 				Playlist.Visibility = Visibility.Visible;
 				PlaylistPanelSplitter.Visibility = Visibility.Visible;
 				TogglePlaylistButton.ToolTip = Lc._("Hide Playlist");
@@ -1215,8 +1212,6 @@ namespace MediaPlayer.Win
 				PresentationSource source = PresentationSource.FromVisual(this);
 				if (source?.CompositionTarget != null)
 				{
-					double m = source.CompositionTarget.TransformToDevice.M11;
-					double m2 = source.CompositionTarget.TransformToDevice.M22;
 					// ActualWidth and ActualHeight are only known after Loaded, because the dialog
 					// sizes itself to its content.
 					window.Left = Left + (this.ActualWidth - window.ActualWidth) / 2;
