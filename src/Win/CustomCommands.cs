@@ -62,11 +62,11 @@ namespace MediaPlayer.Win {
         private static void OpenUrlCommand_Executed(object sender, ExecutedRoutedEventArgs e) {
             // The "add" parameter picks both the dialog mode and its title.
             var add = e.Parameter != null && e.Parameter.ToString() == "add";
-            var open = Lc._("Add Url");
+            var title = Lc._("Add Url");
             if (!add) {
-                open = Lc._("Open Url");
+                title = Lc._("Open Url");
             }
-            MainWindow.ShowDialog(new OpenUrl(add), open);
+            MainWindow.ShowDialog(new OpenUrl(add), title);
         }
 
 
@@ -109,12 +109,12 @@ namespace MediaPlayer.Win {
         }
         private static void OpenTorrentUrlCommand_Executed(object sender, ExecutedRoutedEventArgs e) {
             var add = e.Parameter != null && e.Parameter.ToString() == "add";
-            var open = Lc._("Add Torrent Url");
+            var title = Lc._("Add Torrent Url");
             if (!add) {
-                open = Lc._("Open Torrent Url");
+                title = Lc._("Open Torrent Url");
             }
 
-            MainWindow.ShowDialog(new OpenTorrentUrl(add), open);
+            MainWindow.ShowDialog(new OpenTorrentUrl(add), title);
         }
 
 
@@ -126,12 +126,12 @@ namespace MediaPlayer.Win {
         }
         private static void OpenMagnetLinkCommand_Executed(object sender, ExecutedRoutedEventArgs e) {
             var add = e.Parameter != null && e.Parameter.ToString() == "add";
-            var open = Lc._("Add Magnet Link");
+            var title = Lc._("Add Magnet Link");
             if (!add) {
-                open = Lc._("Open Magnet Link");
+                title = Lc._("Open Magnet Link");
             }
 
-            MainWindow.ShowDialog(new OpenMagnetLink(add), open);
+            MainWindow.ShowDialog(new OpenMagnetLink(add), title);
         }
 
 
@@ -169,8 +169,8 @@ namespace MediaPlayer.Win {
             e.CanExecute = true;
         }
         private static void OpenIptvUrlCommand_Executed(object sender, ExecutedRoutedEventArgs e) {
-            var open = Lc._("Open channels playlist url");
-            MainWindow.ShowDialog(new OpenIptvUrl(), open);
+            var title = Lc._("Open channels playlist url");
+            MainWindow.ShowDialog(new OpenIptvUrl(), title);
         }
 
 
@@ -266,7 +266,7 @@ namespace MediaPlayer.Win {
         public static void PlayPreviousByLogCommand_CanExecute(object sender, CanExecuteRoutedEventArgs e) {
             e.CanExecute = true;
         }
-        public static void PlayPreviousByLogClickCommand_Executed(object sender, ExecutedRoutedEventArgs e) {
+        public static void PlayPreviousByLogCommand_Executed(object sender, ExecutedRoutedEventArgs e) {
             MainWindow.PlayPreviousByLog();
         }
 
@@ -324,7 +324,7 @@ namespace MediaPlayer.Win {
             window.CommandBindings.Add(new CommandBinding(StopButtonClick, StopButtonClickCommand_Executed, StopButtonClickCommand_CanExecute));
             window.CommandBindings.Add(new CommandBinding(PreviousButtonClick, PreviousButtonClickCommand_Executed, PreviousButtonClickCommand_CanExecute));
             window.CommandBindings.Add(new CommandBinding(NextButtonClick, NextButtonClickCommand_Executed, NextButtonClickCommand_CanExecute));
-            window.CommandBindings.Add(new CommandBinding(PlayPreviousByLog, PlayPreviousByLogClickCommand_Executed, PlayPreviousByLogCommand_CanExecute));
+            window.CommandBindings.Add(new CommandBinding(PlayPreviousByLog, PlayPreviousByLogCommand_Executed, PlayPreviousByLogCommand_CanExecute));
             window.CommandBindings.Add(new CommandBinding(MuteButtonClick, MuteButtonClickCommand_Executed, MuteButtonClickCommand_CanExecute));
             window.CommandBindings.Add(new CommandBinding(ToggleFullScreen, ToggleFullScreenCommand_Executed, ToggleFullScreenCommand_CanExecute));
             window.CommandBindings.Add(new CommandBinding(ExitFullScreen, ExitFullScreenCommand_Executed, ExitFullScreenCommand_CanExecute));

@@ -126,8 +126,8 @@ namespace MediaPlayer.Win.Components
     /// </summary>
     public static void SetExt(string ext)
     {
-      var dirInfo = new System.IO.FileInfo(Assembly.GetEntryAssembly().Location).DirectoryName;
-      if (dirInfo != null)
+      var directoryName = new System.IO.FileInfo(Assembly.GetEntryAssembly().Location).DirectoryName;
+      if (directoryName != null)
         SetExtAssociation(
           ext,
           VersionInfo.ProductName.Replace(" ", ""),
@@ -139,8 +139,8 @@ namespace MediaPlayer.Win.Components
 
     public static void SetUri(string uri)
     {
-      var dirInfo = new System.IO.FileInfo(Assembly.GetEntryAssembly().Location).DirectoryName;
-      if (dirInfo != null)
+      var directoryName = new System.IO.FileInfo(Assembly.GetEntryAssembly().Location).DirectoryName;
+      if (directoryName != null)
         SetUriAssociation(
           uri,
           VersionInfo.ProductName.Replace(" ", ""),

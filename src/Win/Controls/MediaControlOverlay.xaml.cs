@@ -111,13 +111,13 @@ namespace MediaPlayer.Win.Controls
             if (!(e.Source is TabControl)) return;
 
             //Get the current tab
-            if (!(e.AddedItems[0] is TabItem tabitem)) return;
+            if (!(e.AddedItems[0] is TabItem tabItem)) return;
 
-            if (tabitem.Name != "Iptv")
+            if (tabItem.Name != "Iptv")
             {
                 EpgBlock.Visibility = Visibility.Hidden;
             }
-            else if (tabitem.Name == "Iptv")
+            else if (tabItem.Name == "Iptv")
             {
                 ShowEpgBlock(_mainWindow.PlayerControl.CurrentPlayItem);
             }
@@ -414,7 +414,7 @@ namespace MediaPlayer.Win.Controls
                     {
                         var text = program.Start.ToShortTimeString() + " - " + program.Stop.ToShortTimeString();
 
-                        var tb = new TextBlock
+                        var textBlock = new TextBlock
                         {
                             FontSize = 16,
                             FontWeight = fontWeight,
@@ -422,7 +422,7 @@ namespace MediaPlayer.Win.Controls
                             Text = text + " " + title.Value
                         };
 
-                        EpgChannelProgrammes.Children.Add(tb);
+                        EpgChannelProgrammes.Children.Add(textBlock);
                         // Only the first title of a programme is shown.
                         break;
                     }
@@ -431,19 +431,19 @@ namespace MediaPlayer.Win.Controls
                     // current row only.
                     if (i != 0) break;
 
-                    var currentTimeTicks = program.Stop.Ticks - program.Start.Ticks;
+                    var durationTicks = program.Stop.Ticks - program.Start.Ticks;
                     var passedTimeTicks = DateTime.Now.Ticks - program.Start.Ticks;
                     // For example, a show from 20:00 to 21:00 at 20:15 gives 0.25, so the columns
                     // get 0.25* and 0.75*.
-                    var fraction = Math.Round((double) passedTimeTicks / currentTimeTicks, 2);
+                    var fraction = Math.Round((double) passedTimeTicks / durationTicks, 2);
 
                     EpgBlockBackgroundFromStart.Width = new GridLength(fraction, GridUnitType.Star);
                     EpgBlockBackgroundTillEnd.Width = new GridLength((1 - fraction), GridUnitType.Star);
                     // When one column fills the whole width, it gets all four corners rounded.
-                    var brCss = fraction >= 1 ? new CornerRadius(5) : new CornerRadius(5, 0, 0, 5);
-                    EpgBlockBackgroundFromStartBorder.CornerRadius = brCss;
-                    var brCte = fraction <= 0 ? new CornerRadius(5) : new CornerRadius(0, 5, 5, 0);
-                    EpgBlockBackgroundTillEndBorder.CornerRadius = brCte;
+                    var fromStartCornerRadius = fraction >= 1 ? new CornerRadius(5) : new CornerRadius(5, 0, 0, 5);
+                    EpgBlockBackgroundFromStartBorder.CornerRadius = fromStartCornerRadius;
+                    var tillEndCornerRadius = fraction <= 0 ? new CornerRadius(5) : new CornerRadius(0, 5, 5, 0);
+                    EpgBlockBackgroundTillEndBorder.CornerRadius = tillEndCornerRadius;
                     break;
                 }
             }

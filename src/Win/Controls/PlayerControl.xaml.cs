@@ -210,7 +210,7 @@ namespace MediaPlayer.Win.Controls
             // number and is not scaled.
             MediaPlayer.Video.Adjustments.Contrast = (float) Convert.ToDouble(Settings.Instance.Get("videoContrast", "100")) / 100;
             MediaPlayer.Video.Adjustments.Brightness = (float) Convert.ToDouble(Settings.Instance.Get("videoBrightness", "100")) / 100;
-            MediaPlayer.Video.Adjustments.Hue = (float) (int) Convert.ToDouble(Settings.Instance.Get("videoHue", "0"));
+            MediaPlayer.Video.Adjustments.Hue = (int) Convert.ToDouble(Settings.Instance.Get("videoHue", "0"));
             MediaPlayer.Video.Adjustments.Saturation = (float) Convert.ToDouble(Settings.Instance.Get("videoSaturation", "100")) / 100;
             MediaPlayer.Video.Adjustments.Gamma = (float) Convert.ToDouble(Settings.Instance.Get("videoGamma", "100")) / 100;
         }
@@ -519,19 +519,19 @@ namespace MediaPlayer.Win.Controls
                 }
                 else
                 {
-                    string[] tmp = VideoAspectRatio.Split(':');
-                    if (tmp.Length == 2 && double.TryParse(tmp[0], out double width1) && double.TryParse(tmp[1], out double height1))
+                    string[] ratio = VideoAspectRatio.Split(':');
+                    if (ratio.Length == 2 && double.TryParse(ratio[0], out double ratioWidth) && double.TryParse(ratio[1], out double ratioHeight))
                     {
                         ContentControl.Stretch = System.Windows.Media.Stretch.Fill;
                         // 16:9 in a 1000×500 overlay gives 500 × 16 / 9 ≈ 888.9 wide, which fits.
                         // A wider result is clamped to the width, and the height is recomputed.
-                        ContentControl.Width = MediaControlOverlay.ActualHeight * width1 / height1;
+                        ContentControl.Width = MediaControlOverlay.ActualHeight * ratioWidth / ratioHeight;
                         ContentControl.Height = MediaControlOverlay.ActualHeight;
 
                         if (ContentControl.Width > MediaControlOverlay.ActualWidth)
                         {
                             ContentControl.Width = MediaControlOverlay.ActualWidth;
-                            ContentControl.Height = MediaControlOverlay.ActualWidth * height1 / width1;
+                            ContentControl.Height = MediaControlOverlay.ActualWidth * ratioHeight / ratioWidth;
                         }
                     }
                 }
