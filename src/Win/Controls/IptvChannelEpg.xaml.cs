@@ -91,7 +91,7 @@ namespace MediaPlayer.Win.Controls
             ShowPreviousDay.Content = previous.ToLongDateString();
             ShowNextDay.Content = next.ToLongDateString();
 
-            var playlistItems = new List<XmlTvRangeItem>();
+            var programmeItems = new List<XmlTvRangeItem>();
             if (PlaylistItem.IptvChannelProgrammes != null)
             {
                 // Times are encoded as yyyyMMddHHmmss numbers, which sort in the same order as the
@@ -106,14 +106,14 @@ namespace MediaPlayer.Win.Controls
                     long.Parse(_date.AddDays(1).AddTicks(-1).ToString("yyyyMMddHHmmss", CultureInfo.InvariantCulture),
                         CultureInfo.InvariantCulture);
                 var currentRange = new Range<long>(start, stop);
-                playlistItems = PlaylistItem.IptvChannelProgrammes.Query(currentRange);
+                programmeItems = PlaylistItem.IptvChannelProgrammes.Query(currentRange);
                 // Results are sorted before drawing, so lines appear in the comparer's order and
                 // not the query's.
-                playlistItems.Sort(new XmlTvRangeItemComparer());
+                programmeItems.Sort(new XmlTvRangeItemComparer());
 
-                foreach (XmlTvRangeItem playlistItem in playlistItems)
+                foreach (XmlTvRangeItem programmeItem in programmeItems)
                 {
-                    IptvChannelProgramme iptvChannelProgramme = playlistItem.IptvChannelProgramme;
+                    IptvChannelProgramme iptvChannelProgramme = programmeItem.IptvChannelProgramme;
 
                     // Only the first title is drawn, since the loop breaks after one. A programme
                     // with no titles adds no line.
@@ -138,19 +138,19 @@ namespace MediaPlayer.Win.Controls
 
             // The fallback message appears when the channel has no programmes or the query found
             // none for _date.
-            if (PlaylistItem.IptvChannelProgrammes != null && playlistItems.Any())
+            if (PlaylistItem.IptvChannelProgrammes != null && programmeItems.Any())
             {
                 return;
             }
 
-            var textTextBlock = new TextBlock
+            var noEpgTextBlock = new TextBlock
             {
                 FontSize = 20,
                 Foreground = Brushes.White,
                 Text = Lc._("There is no EPG for current channel for selected date"),
                 TextWrapping = TextWrapping.Wrap
             };
-            ChannelEpgPanel.Children.Add(textTextBlock);
+            ChannelEpgPanel.Children.Add(noEpgTextBlock);
         }
 
         private void ShowPreviousDay_OnClick(object sender, RoutedEventArgs e)

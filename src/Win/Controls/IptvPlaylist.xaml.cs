@@ -138,11 +138,11 @@ namespace MediaPlayer.Win.Controls
                                 }
 
                                 var totalTime = programme.Stop.Ticks - programme.Start.Ticks;
-                                var currentTime = DateTime.Now.Ticks - programme.Start.Ticks;
+                                var elapsedTime = DateTime.Now.Ticks - programme.Start.Ticks;
                                 // Share of the programme already elapsed, rounded to two decimals
                                 // before scaling, so the bar moves in whole percent. For
                                 // 10:00–11:00 at 10:20, 20/60 = 0.333 becomes 0.33 and then 33.
-                                item.IptvChannelCurrentProgrammePercent = Math.Round((double)currentTime / totalTime, 2) * 100;
+                                item.IptvChannelCurrentProgrammePercent = Math.Round((double)elapsedTime / totalTime, 2) * 100;
 
                                 // Only the first programme returned for the current time is used.
                                 break;
@@ -701,11 +701,11 @@ namespace MediaPlayer.Win.Controls
 
         private void PlaylistTable_OnLoadingRow(object sender, DataGridRowEventArgs e)
         {
-            if (e.Row.Item is PlaylistItem row)
+            if (e.Row.Item is PlaylistItem playlistItem)
             {
                 // Gives a 1-based display number, set as each row is realized, so it follows the
                 // view's current order and filter.
-                row.Index = e.Row.GetIndex() + 1;
+                playlistItem.Index = e.Row.GetIndex() + 1;
             }
         }
 

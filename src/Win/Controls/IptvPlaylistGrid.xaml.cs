@@ -139,8 +139,7 @@ namespace MediaPlayer.Win.Controls
                             // 100 wide has its centre at 550. With a TabControl 800 wide, the
                             // shift is 550 - 400 = 150, so the strip scrolls 150 px right.
                             GeneralTransform transform = tab.TransformToVisual(TabControl);
-                            var point = new Point();
-                            point = transform.Transform(point);
+                            var point = transform.Transform(new Point());
                             double x = point.X + (tab.ActualWidth / 2);
                             double adjustOffset = x - (TabControl.ActualWidth / 2);
                             categoriesScrollViewer.ScrollToHorizontalOffset(categoriesScrollViewer

@@ -59,16 +59,16 @@ namespace MediaPlayer.Win.Controls
 
             // Entries are keyed by playlist type. Global filters leave out "playlist", so they
             // match entries from every playlist of the same type.
-            var formValues = new Dictionary<string, string> {{"playlist_type", playlistItem.Playlist.GetType().Name}};
+            var entriesFilter = new Dictionary<string, string> {{"playlist_type", playlistItem.Playlist.GetType().Name}};
             if (Filter == Filters.ShowFavorites || Filter == Filters.ShowFavoritesGlobal)
-                formValues.Add("type", "favorites");
+                entriesFilter.Add("type", "favorites");
             else if (Filter == Filters.HideBlacklisted || Filter == Filters.HideBlacklistedGlobal)
-                formValues.Add("type", "blacklist");
+                entriesFilter.Add("type", "blacklist");
 
             if (Filter == Filters.ShowFavorites || Filter == Filters.HideBlacklisted)
-                formValues.Add("playlist", playlistItem.Playlist.UriHash);
+                entriesFilter.Add("playlist", playlistItem.Playlist.UriHash);
 
-            var list = Lists.Instance.GetEntries(formValues);
+            var list = Lists.Instance.GetEntries(entriesFilter);
 
             // Entries are matched against the item's display name, not its file or URI.
             if (list.Contains(playlistItem.Name))
@@ -146,15 +146,15 @@ namespace MediaPlayer.Win.Controls
 
         protected virtual void EventSetter_OnKeyDown(object sender, KeyEventArgs e)
         {
-            if (e.Key == Key.Return || e.Key == Key.Return) Play();
+            if (e.Key == Key.Return) Play();
         }
 
         protected virtual void ScrollViewer_OnPreviewMouseWheel(object sender, MouseWheelEventArgs e)
         {
-            var svObj = (ScrollViewer) sender;
+            var scrollViewer = (ScrollViewer) sender;
             // Moves the offset by the raw wheel delta. Wheel away from the user gives a positive
             // delta and scrolls up.
-            svObj.ScrollToVerticalOffset(svObj.VerticalOffset - e.Delta);
+            scrollViewer.ScrollToVerticalOffset(scrollViewer.VerticalOffset - e.Delta);
         }
 
         protected virtual async void Play()

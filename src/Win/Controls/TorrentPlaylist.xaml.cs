@@ -56,12 +56,12 @@ namespace MediaPlayer.Win.Controls
 
 			_isFirstRunLoaded = false;
 
-			foreach (var columntHeader in PlaylistTable.Columns)
+			foreach (var column in PlaylistTable.Columns)
 			{
-				if (columntHeader.DisplayIndex == 0)
-					columntHeader.Header = Lc._("Name");
-				else if (columntHeader.DisplayIndex == 1)
-					columntHeader.Header = Lc._("Duration");
+				if (column.DisplayIndex == 0)
+					column.Header = Lc._("Name");
+				else if (column.DisplayIndex == 1)
+					column.Header = Lc._("Duration");
 			}
 
 			if (Settings.Instance.Get("loadTorrentFilesOnStart", "false") == "true")
@@ -150,13 +150,13 @@ namespace MediaPlayer.Win.Controls
 				{
 					// The first piece is floor(file offset / piece length). For example, offset
 					// 5,000,000 with 1,048,576-byte pieces gives piece 4.
-					var startPiece = (int)Math.Floor((double)(torrentHandle.torrent_file().file_storage().file_offset(i) / (double)torrentHandle.torrent_file().piece_length()));
+					var startPiece = (int)Math.Floor(torrentHandle.torrent_file().file_storage().file_offset(i) / (double)torrentHandle.torrent_file().piece_length());
 
 					// The end piece is the one holding the next file's first byte, so adjacent
 					// files can share a boundary piece. The last file runs to num_pieces - 1.
 					var isLastIndex = i + 1 >= torrentHandle.torrent_file().num_files();
 					var nextIndex = isLastIndex ? i : i + 1;
-					var endPiece = i == nextIndex ? torrentHandle.torrent_file().num_pieces() - 1 : (int)Math.Floor((double)(torrentHandle.torrent_file().file_storage().file_offset(nextIndex) / (double)torrentHandle.torrent_file().piece_length()));
+					var endPiece = i == nextIndex ? torrentHandle.torrent_file().num_pieces() - 1 : (int)Math.Floor(torrentHandle.torrent_file().file_storage().file_offset(nextIndex) / (double)torrentHandle.torrent_file().piece_length());
 
 					var filePath = Formatters.StringToUtf8(torrentHandle.torrent_file().file_at(i));
 					// Priority 0 stops the file from downloading until streaming requests it.

@@ -151,7 +151,7 @@ namespace MediaPlayer.Win.Controls
 
         private void EventSetter_OnKeyDown(object sender, KeyEventArgs e)
         {
-            if (e.Key != Key.Return && e.Key != Key.Return) return;
+            if (e.Key != Key.Return) return;
 
             if (!(sender is ListViewItem listViewItem)) return;
 

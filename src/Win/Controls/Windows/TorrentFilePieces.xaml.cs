@@ -8,7 +8,7 @@ namespace MediaPlayer.Win.Controls.Windows
     public partial class TorrentFilePieces
     {
         private readonly PlaylistItem _playlistItem;
-        private DateTime _lastRenew;
+        private DateTime _lastRefresh;
         public ObservableCollection<TorrentFilePiece> Pieces;
 
         /// <summary>
@@ -37,16 +37,16 @@ namespace MediaPlayer.Win.Controls.Windows
 
         private void Timer_Tick(object sender, Timer.TickEventArgs e)
         {
-            // Refreshes at most every 2 seconds and only while visible, and _lastRenew starts at
+            // Refreshes at most every 2 seconds and only while visible, and _lastRefresh starts at
             // DateTime.MinValue, so the first visible tick always refreshes.
-            if (_lastRenew.AddSeconds(2) >= e.Time || !IsVisible) return;
-            foreach (var torrentFile in Pieces)
+            if (_lastRefresh.AddSeconds(2) >= e.Time || !IsVisible) return;
+            foreach (var piece in Pieces)
             {
-                torrentFile.Priority = _playlistItem.TorrentHandle.piece_priority(torrentFile.Index);
-                torrentFile.IsDownloaded = _playlistItem.TorrentHandle.have_piece(torrentFile.Index);
+                piece.Priority = _playlistItem.TorrentHandle.piece_priority(piece.Index);
+                piece.IsDownloaded = _playlistItem.TorrentHandle.have_piece(piece.Index);
             }
 
-            _lastRenew = DateTime.Now;
+            _lastRefresh = DateTime.Now;
         }
     }
 }
