@@ -105,28 +105,28 @@ namespace MediaPlayer.Win.Controls.Dialogs
         /// <summary>On 'AutostartPlayer' setting checked</summary>
         private void AutostartPlayer_Checked(object sender, RoutedEventArgs e)
         {
-            var cb = sender as CheckBox;
+            var checkBox = sender as CheckBox;
 
             // An indeterminate box or a sender that isn't a CheckBox counts as unchecked and
             // disables the option.
-            StartMinimized.IsEnabled = cb?.IsChecked != null && cb.IsChecked == true;
+            StartMinimized.IsEnabled = checkBox?.IsChecked != null && checkBox.IsChecked == true;
         }
 
         /// <summary>On 'AutoLoadLastIptvPlaylist' setting checked</summary>
         private void AutoLoadLastIptvPlaylist_Checked(object sender, RoutedEventArgs e)
         {
-            var cb = sender as CheckBox;
+            var checkBox = sender as CheckBox;
 
-            ContinueLastIptvPlaylistPlayback.IsEnabled = cb?.IsChecked != null && cb.IsChecked == true;
+            ContinueLastIptvPlaylistPlayback.IsEnabled = checkBox?.IsChecked != null && checkBox.IsChecked == true;
             // Both playback options depend on the playlist being loaded on start.
-            AutoStartLastIptvPlaylistPlayback.IsEnabled = cb?.IsChecked != null && cb.IsChecked == true;
+            AutoStartLastIptvPlaylistPlayback.IsEnabled = checkBox?.IsChecked != null && checkBox.IsChecked == true;
         }
 
         /// <summary>On 'EnableIptvChannelsLog' setting checked</summary>
         private void EnableIptvChannelsLog_Checked(object sender, RoutedEventArgs e)
         {
-            var cb = sender as CheckBox;
-            ShowIptvWatchedChannelsPanel.IsEnabled = cb?.IsChecked != null && cb.IsChecked == true;
+            var checkBox = sender as CheckBox;
+            ShowIptvWatchedChannelsPanel.IsEnabled = checkBox?.IsChecked != null && checkBox.IsChecked == true;
         }
 
         /// <summary>On 'ChooseSnapshotsFolder' button click</summary>

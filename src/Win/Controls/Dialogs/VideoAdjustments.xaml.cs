@@ -77,7 +77,7 @@ namespace MediaPlayer.Win.Controls.Dialogs
           break;
         case "Hue":
           // Hue stays in whole degrees: -45.6 becomes -45.
-          if (_mainWindow.PlayerControl.VlcControl != null) _mainWindow.MediaPlayer.Video.Adjustments.Hue = (float)(int)e.NewValue;
+          if (_mainWindow.PlayerControl.VlcControl != null) _mainWindow.MediaPlayer.Video.Adjustments.Hue = (int)e.NewValue;
           VideoHue.Text = ((int)e.NewValue).ToString();
           break;
         case "Saturation":
