@@ -47,10 +47,10 @@ namespace MediaPlayer.Shared.Components {
 				return "0.0 B";
 			}
 
-			var mag = (int)Math.Log(value, ByteConversion);
-			var adjustedSize = value / Math.Pow(ByteConversion, mag);
+			var magnitude = (int)Math.Log(value, ByteConversion);
+			var adjustedSize = value / Math.Pow(ByteConversion, magnitude);
 
-			return $"{adjustedSize:n2} {SizeSuffixes[mag]}";
+			return $"{adjustedSize:n2} {SizeSuffixes[magnitude]}";
 		}
 
 		/// <summary>
