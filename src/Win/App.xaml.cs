@@ -210,14 +210,14 @@ namespace MediaPlayer.Win {
 
             var content = new FormUrlEncodedContent(values);
             var response = "";
-            var nOfTries = 0;
+            var attempts = 0;
             try {
                 using (var client = new HttpClient(Defaults.GetHttpClientHandler())) {
                     client.Timeout = TimeSpan.FromSeconds(10);
-                    while (!response.Contains("ok!") && nOfTries < 2) {
+                    while (!response.Contains("ok!") && attempts < 2) {
                         var responseMessage = await client.PostAsync("https://ping.player-telemetry.example/trace.php", content);
                         response = await responseMessage.Content.ReadAsStringAsync();
-                        nOfTries++;
+                        attempts++;
                     }
                 }
             }
